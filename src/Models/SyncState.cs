@@ -1,0 +1,15 @@
+using System;
+using System.Collections.Generic;
+using BrilaTor.Crypto;
+
+namespace Core.Desktop.Models;
+
+public sealed class SyncState
+{
+    public DateTimeOffset LastSyncUtc { get; set; }
+
+    /// <summary>
+    /// Starts as an empty dictionary rather than null.
+    /// </summary>
+    public Dictionary<string, FileDescriptor> LocalIndex { get; set; } = new();
+}
