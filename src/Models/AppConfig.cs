@@ -4,7 +4,7 @@ public sealed class AppConfig
 {
     public string AppName { get; } = "Core";
 
-    public string ApiBaseUrl { get; } = "https://core-api.example";
+    public string ApiBaseUrl { get; } = Environment.GetEnvironmentVariable("CORE_API_URL") ?? "https://core-api.example";
 
     public string UpdateUrl { get; } = "https://corecloud.example";
 

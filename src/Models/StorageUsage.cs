@@ -1,5 +1,3 @@
-using Core.Desktop.Converters;
-
 namespace Core.Desktop.Models;
 
 public sealed record StorageUsage(long UsedBytes, long QuotaBytes)

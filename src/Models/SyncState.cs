@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BrilaTor.Crypto;
 
 namespace Core.Desktop.Models;
 

@@ -937,7 +937,7 @@ public sealed class VirtualDriveService : IDisposable
         {
             // FileShare.ReadWrite lets the hash be read while another process still has the file
             // open for writing. The result is 64 lowercase hex characters.
-            await using var stream = File.Open(fullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            await using var stream = File.Open(fullPath, FileMode.Open, System.IO.FileAccess.Read, FileShare.ReadWrite);
             using var sha = SHA256.Create();
             var hash = await sha.ComputeHashAsync(stream, cancellationToken).ConfigureAwait(false);
             var sb = new StringBuilder(hash.Length * 2);

@@ -1,0 +1,1 @@
+CoreApi.CoreApiServer.Build(args).Run();
