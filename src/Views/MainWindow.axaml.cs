@@ -1,0 +1,50 @@
+using Avalonia.Controls;
+using Avalonia.Media.Imaging;
+using Avalonia.Platform;
+using Core.Desktop.Models;
+using Core.Desktop.Services;
+using Core.Desktop.ViewModels;
+
+namespace Core.Desktop.Views;
+
+public partial class MainWindow : Window
+{
+    public MainWindow()
+    {
+        InitializeComponent();
+
+        var config = new AppConfig();
+        var authService = new AuthService(config, new TokenStore(config));
+        var apiClient = new ApiClient(config);
+        var driveService = new VirtualDriveService(config, authService);
+
+        // Dialogs stay in the window because they need it as their owner. DataContext is set
+        // before the constructor returns, because App reads it right after.
+        DataContext = new MainWindowViewModel(
+            new SettingsStore(config),
+            authService,
+            apiClient,
+            new SyncService(config, apiClient),
+            driveService,
+            (tenant, email) => LoginWindow.ShowDialogAsync(this, tenant, email),
+            (letters, preferred, label) => DriveLetterWindow.ShowDialogAsync(this, letters, preferred, label));
+
+        Closed += (_, _) => driveService.Dispose();
+        Icon = LoadWindowIcon();
+    }
+
+    private static WindowIcon LoadWindowIcon()
+    {
+        var candidates = new[]
+        {
+            new Uri("avares://Core.Desktop/Assets/core_logo.ico"),
+            new Uri("avares://Core.Desktop/Assets/core_logo.png"),
+            new Uri("avares://Core.Desktop/Assets/avalonia-logo.ico")
+        };
+
+        // Candidates are tried in order; if none exists, the last one is opened anyway.
+        var chosenUri = candidates.FirstOrDefault(uri => AssetLoader.Exists(uri)) ?? candidates[^1];
+        using var stream = AssetLoader.Open(chosenUri);
+        return new WindowIcon(new Bitmap(stream));
+    }
+}
