@@ -18,7 +18,7 @@ public sealed class AppConfig
     /// Per-user app data folder; token, log, sync-state and settings paths all build on it.
     /// </summary>
     public string ConfigDirectory =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), AppName);
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), AppName);
 
     public string TokenFilePath =>
         Path.Combine(ConfigDirectory, "tokens.json");
