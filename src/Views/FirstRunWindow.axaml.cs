@@ -58,7 +58,7 @@ public partial class FirstRunWindow : Window
         return folder?.TryGetLocalPath();
     }
 
-    private static WindowIcon LoadWindowIcon()
+    internal static WindowIcon LoadWindowIcon()
     {
         var candidates = new[]
         {

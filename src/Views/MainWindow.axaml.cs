@@ -1,6 +1,4 @@
 using Avalonia.Controls;
-using Avalonia.Media.Imaging;
-using Avalonia.Platform;
 using Core.Desktop.Models;
 using Core.Desktop.Services;
 using Core.Desktop.ViewModels;
@@ -30,21 +28,6 @@ public partial class MainWindow : Window
             (letters, preferred, label) => DriveLetterWindow.ShowDialogAsync(this, letters, preferred, label));
 
         Closed += (_, _) => driveService.Dispose();
-        Icon = LoadWindowIcon();
-    }
-
-    private static WindowIcon LoadWindowIcon()
-    {
-        var candidates = new[]
-        {
-            new Uri("avares://Core.Desktop/Assets/core_logo.ico"),
-            new Uri("avares://Core.Desktop/Assets/core_logo.png"),
-            new Uri("avares://Core.Desktop/Assets/avalonia-logo.ico")
-        };
-
-        // Candidates are tried in order; if none exists, the last one is opened anyway.
-        var chosenUri = candidates.FirstOrDefault(uri => AssetLoader.Exists(uri)) ?? candidates[^1];
-        using var stream = AssetLoader.Open(chosenUri);
-        return new WindowIcon(new Bitmap(stream));
+        Icon = FirstRunWindow.LoadWindowIcon();
     }
 }
