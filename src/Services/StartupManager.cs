@@ -44,7 +44,11 @@ public sealed class StartupManager
         var entryPath = Path.Combine(configHome, "autostart", $"{_appName}.desktop");
         if (!enabled)
         {
-            File.Delete(entryPath);
+            if (File.Exists(entryPath))
+            {
+                File.Delete(entryPath);
+            }
+
             return;
         }
 

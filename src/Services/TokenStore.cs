@@ -32,7 +32,11 @@ public sealed class TokenStore
 
     public Task ClearAsync()
     {
-        File.Delete(_config.TokenFilePath);
+        if (File.Exists(_config.TokenFilePath))
+        {
+            File.Delete(_config.TokenFilePath);
+        }
+
         return Task.CompletedTask;
     }
 }

@@ -115,13 +115,26 @@ public class SettingsTests
     [Fact]
     public void StartupManagerWritesThenRemovesTheAutostartEntry()
     {
-        var entry = Path.Combine(TestSupport.Home, ".config", "autostart", "CoreTest.desktop");
-        var manager = new StartupManager("CoreTest");
+        var configHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        var scratch = TestSupport.NewDirectory();
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", scratch);
+        try
+        {
+            var entry = Path.Combine(scratch, "autostart", "Core.desktop");
+            var manager = new StartupManager("Core");
 
-        manager.SetEnabled(true);
-        Assert.Contains($"Exec=\"{Environment.ProcessPath}\"", File.ReadAllText(entry));
+            // Nothing to remove yet: the autostart folder does not exist.
+            manager.SetEnabled(false);
 
-        manager.SetEnabled(false);
-        Assert.False(File.Exists(entry));
+            manager.SetEnabled(true);
+            Assert.Contains($"Exec=\"{Environment.ProcessPath}\"", File.ReadAllText(entry));
+
+            manager.SetEnabled(false);
+            Assert.False(File.Exists(entry));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome);
+        }
     }
 }
