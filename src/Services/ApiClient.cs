@@ -44,7 +44,7 @@ public sealed class ApiClient
     }
 
     /// <summary>
-    /// The file is written beside its target and moved over it once complete.
+    /// The file is written beside its target and moved over it once complete, or removed on failure.
     /// </summary>
     public async Task DownloadFileAsync(string accessToken, string remotePath, string destinationPath, CancellationToken cancellationToken = default)
     {
@@ -52,12 +52,21 @@ public sealed class ApiClient
         using var response = await SendAsync(request, cancellationToken);
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(destinationPath))!);
         var partialPath = destinationPath + ".part";
-        await using (var target = File.Create(partialPath))
+        try
         {
-            await response.Content.CopyToAsync(target, cancellationToken);
-        }
+            await using (var target = File.Create(partialPath))
+            {
+                await response.Content.CopyToAsync(target, cancellationToken);
+            }
 
-        File.Move(partialPath, destinationPath, true);
+            File.Move(partialPath, destinationPath, true);
+        }
+        catch
+        {
+            // Left behind, the partial file would be taken for a new local file and uploaded.
+            File.Delete(partialPath);
+            throw;
+        }
     }
 
     public async Task DeleteFileAsync(string accessToken, string remotePath)

@@ -128,6 +128,8 @@ public partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
+        // Saved settings may have changed while the dialog was open (CLI, deep link).
+        _settings = await _settingsStore.LoadAsync();
         _settings.TenantSlug = state.TenantSlug;
         _settings.LastLoginEmail = input.Email;
         _settings.IsProAccount = input.IsProAccount;
@@ -165,6 +167,7 @@ public partial class MainWindowViewModel : ViewModelBase
             SyncIndicatorState = SyncIndicatorState.Syncing;
             SyncQueue.Clear();
             UpdateQueueStatus();
+            _settings = await _settingsStore.LoadAsync();
             _apiClient.SetTenantSlug(_settings.TenantSlug);
             _apiClient.SetSyncScope(_settings.SyncScope);
 
@@ -225,6 +228,7 @@ public partial class MainWindowViewModel : ViewModelBase
     [RelayCommand]
     private async Task OpenDriveAsync()
     {
+        _settings = await _settingsStore.LoadAsync();
         var profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         var isPro = _settings.IsProAccount;
         var pathsChanged = false;
@@ -325,6 +329,7 @@ public partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
+        _settings = await _settingsStore.LoadAsync();
         if (shareCore)
         {
             _settings.ShareCoreDriveLetter = letter.ToString();

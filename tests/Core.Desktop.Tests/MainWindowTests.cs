@@ -84,6 +84,32 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
+    public async Task CliChangesWhileTheWindowIsOpenAreSyncedAndKept()
+    {
+        var config = TestSupport.FreshConfig();
+        await TestSupport.SignInAsync(config);
+        var folder = TestSupport.NewDirectory();
+        var excluded = Directory.CreateDirectory(Path.Combine(folder, "private")).FullName;
+        await File.WriteAllTextAsync(Path.Combine(excluded, "p.txt"), "p");
+        var added = TestSupport.NewDirectory();
+        await File.WriteAllTextAsync(Path.Combine(added, "b.txt"), "b");
+        var viewModel = await OpenAsync(config, folder);
+
+        await SettingsTests.RunProgramAsync("--add-sync", added);
+        var cli = await SettingsTests.RunProgramAsync("--exclude", excluded);
+        await viewModel.SyncNowCommand.ExecuteAsync(null);
+        await viewModel.OpenDriveCommand.ExecuteAsync(null);
+
+        var server = Path.Combine(TestSupport.DataDirectory, "tenants", "acme", "core");
+        Assert.True(File.Exists(Path.Combine(server, Path.GetFileName(added), "b.txt")));
+        Assert.False(File.Exists(Path.Combine(server, Path.GetFileName(folder), "private", "p.txt")));
+        var saved = await new SettingsStore(config).LoadAsync();
+        Assert.Equal(cli.SyncFolders, saved.SyncFolders);
+        Assert.Equal([excluded], saved.ExcludedPaths);
+        Assert.NotEmpty(saved.CoreCloudRootPath);
+    }
+
+    [AvaloniaFact]
     public void DriveLetterConfirmNeedsALetter()
     {
         var closedWith = new List<char?>();

@@ -7,7 +7,7 @@ namespace Core.Desktop.Tests;
 
 public class SettingsTests
 {
-    private static async Task<AppSettings> RunProgramAsync(params string[] args)
+    internal static async Task<AppSettings> RunProgramAsync(params string[] args)
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Core.Desktop.dll"));

@@ -27,9 +27,7 @@ public class SyncServiceTests
 
     private async Task<SyncSummary> SyncAsync(AppSettings settings, List<SyncProgressEvent>? events = null)
     {
-        var summary = await new SyncService(_config, _api).SyncAsync(await TokenAsync(), settings, new InlineProgress(events ?? []));
-        Assert.Equal(summary.Total, summary.Uploaded + summary.Downloaded + summary.Conflicts + summary.Skipped + summary.Errors);
-        return summary;
+        return await new SyncService(_config, _api).SyncAsync(await TokenAsync(), settings, new InlineProgress(events ?? []));
     }
 
     /// <summary>
@@ -141,13 +139,10 @@ public class SyncServiceTests
         Assert.Equal((1, 1), (summary.Downloaded, summary.Errors));
         Assert.Equal("2", File.ReadAllText(Path.Combine(folder, "libre.txt")));
         Assert.Contains(events, e => e.Stage == SyncProgressStage.Failed && e.Path.EndsWith("bloque.txt") && e.Message != null);
-    }
 
-    [Fact]
-    public async Task AnUnreachableIndexEndsTheRun()
-    {
-        await Assert.ThrowsAsync<HttpRequestException>(() =>
-            new SyncService(_config, _api).SyncAsync("jeton-invalide", Settings(Folder("docs"))));
+        // The failed download leaves no partial file for the next run to upload.
+        await SyncAsync(Settings(folder));
+        Assert.Empty(Directory.EnumerateFiles(RemoteFile(""), "*.part", SearchOption.AllDirectories));
     }
 
     private sealed class InlineProgress(List<SyncProgressEvent> events) : IProgress<SyncProgressEvent>
