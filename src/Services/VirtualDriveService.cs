@@ -672,10 +672,14 @@ public sealed class VirtualDriveService : IDisposable
                     }
 
                     uint processed;
-                    // A failed batch throws, but earlier batches stay created. EnsureAsync turns
-                    // the exception into its error message.
+                    // Every entry is tried and reports its own Result. Entries left by an earlier
+                    // refresh report ERROR_ALREADY_EXISTS and are kept as they are. Any other
+                    // failure throws, but earlier batches stay created. EnsureAsync turns the
+                    // exception into its error message.
                     var hr = CldApi.CfCreatePlaceholders(RootPath, infos, (uint)infos.Length, CF_CREATE_FLAGS.CF_CREATE_FLAG_NONE, out processed);
-                    if (hr.Failed)
+                    var alreadyExists = HRESULT.HRESULT_FROM_WIN32(Win32Error.ERROR_ALREADY_EXISTS);
+                    if (hr.Failed && infos.Select(info => info.Result).Where(result => result.Failed).DefaultIfEmpty(hr)
+                            .Any(result => result != alreadyExists))
                     {
                         throw new InvalidOperationException($"Création des placeholders impossible ({hr}).");
                     }
