@@ -91,13 +91,13 @@ internal sealed class Program
     {
         try
         {
-            var base1 = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            if (string.IsNullOrWhiteSpace(base1))
+            var baseFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            if (string.IsNullOrWhiteSpace(baseFolder))
             {
-                base1 = Path.GetTempPath();
+                baseFolder = Path.GetTempPath();
             }
 
-            var dir = Path.Combine(base1, "Core");
+            var dir = Path.Combine(baseFolder, "Core");
             Directory.CreateDirectory(dir);
             var lockPath = Path.Combine(dir, InstanceLockFile);
             _instanceLock = new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);

@@ -220,13 +220,13 @@ public sealed class VirtualDriveService : IDisposable
     {
         // Pro accounts also get the tenant slug in the label, so each tenant's drive shows a
         // different name.
-        var safeDisplayName = $"CoreCloud - {displayName}";
+        var label = $"CoreCloud - {displayName}";
         if (!isProAccount || string.IsNullOrWhiteSpace(tenantSlug))
         {
-            return safeDisplayName;
+            return label;
         }
 
-        return $"{safeDisplayName} - {tenantSlug}";
+        return $"{label} - {tenantSlug}";
     }
 
     private static string BuildShareCoreLabel(string tenantSlug)
@@ -371,7 +371,7 @@ public sealed class VirtualDriveService : IDisposable
             }
 
             var request = new FetchRequest(
-                remotePath!,
+                remotePath,
                 callbackInfo.ConnectionKey,
                 callbackInfo.TransferKey,
                 callbackInfo.RequestKey,
@@ -671,12 +671,11 @@ public sealed class VirtualDriveService : IDisposable
                         };
                     }
 
-                    uint processed;
                     // Every entry is tried and reports its own Result. Entries left by an earlier
                     // refresh report ERROR_ALREADY_EXISTS and are kept as they are. Any other
                     // failure throws, but earlier batches stay created. EnsureAsync turns the
                     // exception into its error message.
-                    var hr = CldApi.CfCreatePlaceholders(RootPath, infos, (uint)infos.Length, CF_CREATE_FLAGS.CF_CREATE_FLAG_NONE, out processed);
+                    var hr = CldApi.CfCreatePlaceholders(RootPath, infos, (uint)infos.Length, CF_CREATE_FLAGS.CF_CREATE_FLAG_NONE, out _);
                     var alreadyExists = HRESULT.HRESULT_FROM_WIN32(Win32Error.ERROR_ALREADY_EXISTS);
                     if (hr.Failed && infos.Select(info => info.Result).Where(result => result.Failed).DefaultIfEmpty(hr)
                             .Any(result => result != alreadyExists))
@@ -1025,7 +1024,7 @@ public sealed class VirtualDriveService : IDisposable
 
             using (handle)
             {
-                HFILE hfile = (HFILE)handle.DangerousGetHandle();
+                HFILE hfile = handle.DangerousGetHandle();
                 CldApi.CfHydratePlaceholder(hfile, 0, length, CF_HYDRATE_FLAGS.CF_HYDRATE_FLAG_NONE, IntPtr.Zero);
                 CldApi.CfSetPinState(hfile, CF_PIN_STATE.CF_PIN_STATE_PINNED, CF_SET_PIN_FLAGS.CF_SET_PIN_FLAG_NONE, IntPtr.Zero);
             }

@@ -192,7 +192,7 @@ public partial class FirstRunViewModel : ViewModelBase
                 // unchanged.
                 if (!string.IsNullOrWhiteSpace(loginResult.Error))
                 {
-                    StatusText = loginResult.Error!;
+                    StatusText = loginResult.Error;
                     return;
                 }
 
